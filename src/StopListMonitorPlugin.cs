@@ -35,6 +35,10 @@ namespace RenviNo.SyrvePOS.StopListMonitorPlugin
         private Thread threadRemainingAmounts;
         private Thread threadRemainingZero;
         private Thread threadInterval;
+        // Set while the interval loop may run. The loop waits on it at the top of each tick, so it
+        // never stops inside a BeginInvoke call.
+        private readonly ManualResetEvent intervalRunning = new ManualResetEvent(true);
+        private IDisposable screenChangedSubscription;
         private Rectangle screenDimensions;
         private Process syrvePosProcess;
         private Image imgCollapse;
@@ -78,8 +82,6 @@ namespace RenviNo.SyrvePOS.StopListMonitorPlugin
                 }
             }
 
-            PluginContext.Notifications.ScreenChanged.Subscribe(OnScreenChanged);
-
             threadRemainingControls = new Thread(OnThreadRemainingControls);
             // Each form runs its own modal message loop on its own STA thread. Every later change
             // to a form must go through BeginInvoke so it runs on that form's thread.
@@ -99,6 +101,9 @@ namespace RenviNo.SyrvePOS.StopListMonitorPlugin
             threadInterval = new Thread(OnThreadInterval);
             threadInterval.Start();
 
+            // Subscribed after the form threads exist, so that a screen change sees them running.
+            screenChangedSubscription = PluginContext.Notifications.ScreenChanged.Subscribe(OnScreenChanged);
+
             SystemEvents.SessionSwitch += OnSessionSwitch;
         }
 
@@ -115,28 +120,18 @@ namespace RenviNo.SyrvePOS.StopListMonitorPlugin
 
             if (screen.GetType().Name == "LockScreen")
             {
-                try
-                {
-                    // Resume is only called on a suspended thread. A ThreadStateException from a
-                    // state change in between is ignored.
-                    if (threadInterval.ThreadState == System.Threading.ThreadState.Suspended)
-                    {
-                        threadInterval.Resume();
-                    }
-                }
-                catch (ThreadStateException)
-                {
-                }
+                intervalRunning.Set();
 
-                // The field stays null until the form thread has assigned it. While it is null, a
-                // new thread is started to create the form instead of updating an existing one.
-                if (formRemainingControls == null)
+                // The field stays null until the form thread has assigned it. A new thread is only
+                // started when the form's thread is no longer running; a form whose handle does not
+                // exist yet is left to its thread.
+                if (formRemainingControls == null && !threadRemainingControls.IsAlive)
                 {
                     threadRemainingControls = new Thread(OnThreadRemainingControls);
                     threadRemainingControls.SetApartmentState(ApartmentState.STA);
                     threadRemainingControls.Start();
                 }
-                else
+                else if (formRemainingControls != null && formRemainingControls.IsHandleCreated)
                 {
                     formRemainingControls.BeginInvoke(new Action(() =>
                     {
@@ -146,13 +141,13 @@ namespace RenviNo.SyrvePOS.StopListMonitorPlugin
                     }));
                 }
 
-                if (formProductsRemainingZero == null)
+                if (formProductsRemainingZero == null && !threadRemainingZero.IsAlive)
                 {
                     threadRemainingZero = new Thread(OnThreadRemainingZero);
                     threadRemainingZero.SetApartmentState(ApartmentState.STA);
                     threadRemainingZero.Start();
                 }
-                else
+                else if (formProductsRemainingZero != null && formProductsRemainingZero.IsHandleCreated)
                 {
                     formProductsRemainingZero.BeginInvoke(new Action(() =>
                     {
@@ -162,13 +157,13 @@ namespace RenviNo.SyrvePOS.StopListMonitorPlugin
                     }));
                 }
 
-                if (formProductsRemainingAmounts == null)
+                if (formProductsRemainingAmounts == null && !threadRemainingAmounts.IsAlive)
                 {
                     threadRemainingAmounts = new Thread(OnThreadRemainingAmounts);
                     threadRemainingAmounts.SetApartmentState(ApartmentState.STA);
                     threadRemainingAmounts.Start();
                 }
-                else
+                else if (formProductsRemainingAmounts != null && formProductsRemainingAmounts.IsHandleCreated)
                 {
                     formProductsRemainingAmounts.BeginInvoke(new Action(() =>
                     {
@@ -180,18 +175,10 @@ namespace RenviNo.SyrvePOS.StopListMonitorPlugin
             }
             else
             {
-                try
-                {
-                    // Suspending an already suspended thread can throw ThreadStateException, which
-                    // is ignored here.
-                    threadInterval.Suspend();
-                }
-                catch (ThreadStateException)
-                {
-                }
+                intervalRunning.Reset();
 
                 // This hides the panels right away, without waiting for the interval loop.
-                if (formRemainingControls != null)
+                if (formRemainingControls != null && formRemainingControls.IsHandleCreated)
                 {
                     formRemainingControls.BeginInvoke(new Action(() =>
                     {
@@ -199,7 +186,7 @@ namespace RenviNo.SyrvePOS.StopListMonitorPlugin
                     }));
                 }
 
-                if (formProductsRemainingZero != null)
+                if (formProductsRemainingZero != null && formProductsRemainingZero.IsHandleCreated)
                 {
                     formProductsRemainingZero.BeginInvoke(new Action(() =>
                     {
@@ -207,7 +194,7 @@ namespace RenviNo.SyrvePOS.StopListMonitorPlugin
                     }));
                 }
 
-                if (formProductsRemainingAmounts != null)
+                if (formProductsRemainingAmounts != null && formProductsRemainingAmounts.IsHandleCreated)
                 {
                     formProductsRemainingAmounts.BeginInvoke(new Action(() =>
                     {
@@ -310,6 +297,8 @@ namespace RenviNo.SyrvePOS.StopListMonitorPlugin
 
             while (true)
             {
+                intervalRunning.WaitOne();
+
                 // BeginInvoke throws InvalidOperationException when a form's handle is not yet
                 // created or already gone. The exception is swallowed so the loop keeps running
                 // and retries on the next tick.
@@ -429,6 +418,8 @@ namespace RenviNo.SyrvePOS.StopListMonitorPlugin
 
         public void Dispose()
         {
+            SystemEvents.SessionSwitch -= OnSessionSwitch;
+            screenChangedSubscription.Dispose();
         }
     }
 }
