@@ -16,7 +16,6 @@ using Microsoft.Win32;
 using Resto.Front.Api;
 using Resto.Front.Api.Attributes;
 using Resto.Front.Api.Data.Screens;
-using RenviNo.SyrvePOS.StopListMonitorPlugin;
 
 // ReSharper disable once CheckNamespace
 namespace RenviNo.SyrvePOS.StopListMonitorPlugin
